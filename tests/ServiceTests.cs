@@ -27,7 +27,8 @@ namespace Galvetro.Mediator.Tests
         readonly StringBuilder sipfwOutput = new StringBuilder();
         Process sipfw, service;
 
-        void Start(bool detectNat, bool withSipfw)
+        /// <summary>Starts the service; where a port is taken, frees it once the service has found the server missing.</summary>
+        void Start(bool detectNat, bool withSipfw, TcpListener taken = null)
         {
             MediatorRegistrySettings reg = new MediatorRegistrySettings();
             reg.MediatorAddress = "127.0.0.1";
@@ -43,7 +44,26 @@ namespace Galvetro.Mediator.Tests
                 WaitFor(() => sipfwOutput.ToString().Contains("listening"));
             }
             service = Run("mono-service", "--no-daemon -l:" + Path.Combine(dir, "lock") + " " + Bin("Mediator.exe"), new StringBuilder());
+            if (taken != null)
+            {
+                WaitFor(() => File.Exists(Trace) && File.ReadAllText(Trace).Contains("Trying to connect"));
+                taken.Stop();
+            }
             WaitFor(() => Listening(nearPort) && Listening(farPort));
+        }
+
+        [Fact]
+        public void Service_retries_until_the_server_can_be_reached()
+        {
+            TcpListener taken = new TcpListener(IPAddress.Loopback, farPort);
+            taken.Start();
+            Start(true, false, taken);
+
+            string options = Sip("OPTIONS sip:bob@b.example SIP/2.0", "127.0.0.1:5070", "1 OPTIONS", "");
+            using (TcpClient client = new TcpClient("127.0.0.1", nearPort))
+            {
+                Assert.Equal(options, Exchange(client, options));
+            }
         }
 
         [Fact]
@@ -130,7 +150,7 @@ namespace Galvetro.Mediator.Tests
 
             Stop();
             Assert.False(Listening(nearPort) || Listening(farPort));
-            string trace = File.ReadAllText(Path.Combine(dir, "trace-1.log"));
+            string trace = File.ReadAllText(Trace);
             Assert.Contains("Sending to sipfw:\n  ILP/1.0 IN\n", trace.Replace("\r", ""));
             Assert.Contains("Got 500 Server Internal Error from sipfw.", trace);
         }
@@ -145,6 +165,8 @@ namespace Galvetro.Mediator.Tests
             }
             Directory.Delete(dir, true);
         }
+
+        string Trace { get { return Path.Combine(dir, "trace-1.log"); } }
 
         void Stop()
         {
