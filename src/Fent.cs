@@ -50,12 +50,11 @@ namespace Galvetro.Mediator
 
                 string received = via.Parameters.Get("received");
                 string rport = via.Parameters.Get("rport");
-                bool otherAddress = received != null && received != host;
-                bool otherPort = rport != null && rport != "" && Int32.Parse(rport) != port;
-                if (otherAddress || otherPort)
+                string publicHost = received != null ? received : host;
+                int publicPort = rport != null && rport != "" ? Int32.Parse(rport) : port;
+                if (publicHost != host || publicPort != port)
                 {
-                    sfent = new IPEndPoint(IPAddress.Parse(received != null ? received : host),
-                                           otherPort ? Int32.Parse(rport) : port);
+                    sfent = new IPEndPoint(IPAddress.Parse(publicHost), publicPort);
                 }
             }
 
