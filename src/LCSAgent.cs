@@ -195,7 +195,7 @@ namespace Galvetro.Mediator
                 }
                 else
                 {
-                    TraceHelper.TraceWarning("Got " + sipfwResponse.Status + " from sipfw.");
+                    TraceHelper.TraceWarning("Got {0} from sipfw.", sipfwResponse.Status);
                 }
             }
 
@@ -228,7 +228,7 @@ namespace Galvetro.Mediator
             }
             else
             {
-                TraceHelper.TraceWarning("Got " + sipfwResponse.Status + " from sipfw.");
+                TraceHelper.TraceWarning("Got {0} from sipfw.", sipfwResponse.Status);
             }
 
             // Always relayed back on the server transaction, even when sipfw returned an error.
@@ -358,7 +358,7 @@ namespace Galvetro.Mediator
 
             if (TraceHelper.IsVerbose)
             {
-                TraceHelper.TraceVerbose("Sending to sipfw:\r\n" + ilpRequest.ToString());
+                TraceHelper.TraceVerbose("Sending to sipfw:\r\n{0}", ilpRequest.ToString());
             }
 
             // A new client is created for each message, using whatever endpoint the static field
@@ -382,8 +382,10 @@ namespace Galvetro.Mediator
                 // lookup is "X.LanneRen.am". A missing resource returns a null stream, which makes
                 // the StreamReader throw.
                 Stream manifestStream = me.GetManifestResourceStream(me.GetName().Name + "." + LCSAgent.manifestResourceFilename);
-                StreamReader streamReader = new StreamReader(manifestStream);
-                return streamReader.ReadToEnd();
+                using (StreamReader streamReader = new StreamReader(manifestStream))
+                {
+                    return streamReader.ReadToEnd();
+                }
             }
             catch (Exception ex)
             {
@@ -411,7 +413,7 @@ namespace Galvetro.Mediator
                 foreach (string errorMessage in ex.ErrorMessages)
                 {
                     // The extra 2 is for the "\r\n" separator. A message that does not fit is cut
-                    // so the total is 1023 characters, and no separator follows it.
+                    // so the total is at most 1023 characters, and no separator follows it.
                     if ((errorMessage.Length + errorMessages.Length + 2) < errorMessages.MaxCapacity)
                     {
                         errorMessages.Append(errorMessage);
@@ -420,7 +422,7 @@ namespace Galvetro.Mediator
                     else
                     {
                         // Append a little less than max capacity and then exit loop since we are done!
-                        errorMessages.Append(errorMessage.Substring(0, errorMessages.MaxCapacity - errorMessages.Length - 1));
+                        errorMessages.Append(errorMessage.Substring(0, Math.Min(errorMessage.Length, errorMessages.MaxCapacity - errorMessages.Length - 1)));
                         break;
                     }
                 }
@@ -480,12 +482,12 @@ namespace Galvetro.Mediator
         }
 
         /// <summary>
-        /// Idempotent: the check on serverAgent makes repeated calls from Stop, Dispose and the
-        /// dropped-connection handler do nothing after the first.
+        /// Idempotent: the checks on serverAgent and eventManagerThread make repeated calls from
+        /// Stop, Dispose and the dropped-connection handler do nothing after the first.
         /// </summary>
         protected void InternalDisconnect()
         {
-            if (serverAgent != null)
+            if (serverAgent != null && eventManagerThread != null)
             {
                 this.eventManagerQuit.Set();
                 // Waits at most one second. The thread reference is dropped even if the thread is
@@ -495,7 +497,8 @@ namespace Galvetro.Mediator
                 try
                 {
                     // Disposing may raise ConnectionDropped with ServerAgentDisposed, which
-                    // re-enters this method; serverAgent is still set at that point.
+                    // re-enters this method; serverAgent is still set at that point, but
+                    // eventManagerThread is not, so that call does nothing.
                     serverAgent.Dispose();
                 }
                 catch (Exception e)

@@ -30,6 +30,8 @@ namespace Galvetro.Mediator
         /// </summary>
         private System.ComponentModel.Container components = null;
         protected LCSAgent lcsAgent = null;
+        protected Thread connectThread = null;
+        protected ManualResetEvent stopping = new ManualResetEvent(false);
 
         public MediatorService()
         {
@@ -105,37 +107,51 @@ namespace Galvetro.Mediator
             // The NAT setting takes effect only when the agent is first created in this process.
             lcsAgent = LCSAgent.GetLCSAgent(ipep, reg.DetectNAT);
 
-			// Retries once per second with no limit while the server cannot be found. OnStart does
-			// not return during that time.
-			while (true)
+			// Retries once per second with no limit while the server cannot be found, on a thread of
+			// its own so that OnStart returns at once. OnStop ends the retries.
+			stopping.Reset();
+			connectThread = new Thread(new ThreadStart(delegate
 			{
-				try
+				while (true)
 				{
-					lcsAgent.Start();
-				}
-				catch (ServerNotFoundException)
-				{
-					// Try again after one second
-					TraceHelper.TraceError("Trying to connect to Live Communications Server.");
-					Thread.Sleep(1000);
-					continue;
-				}
-				catch (Exception ex)
-				{
-					TraceHelper.TraceError("Unexpected exception of type {0}:\n{1}", ex.GetType().ToString(), ex.Message);
-					// "throw ex" resets the stack trace. The type and message are traced above for
-					// that reason.
-					throw ex;
-				}
+					try
+					{
+						lcsAgent.Start();
+					}
+					catch (ServerNotFoundException)
+					{
+						// Try again after one second, unless the service is stopping
+						TraceHelper.TraceError("Trying to connect to Live Communications Server.");
+						if (stopping.WaitOne(1000, false))
+						{
+							return;
+						}
+						continue;
+					}
+					catch (Exception ex)
+					{
+						TraceHelper.TraceError("Unexpected exception of type {0}:\n{1}", ex.GetType().ToString(), ex.Message);
+						// The start failed, so the service stops. The type and message are traced above.
+						Stop();
+						return;
+					}
 
-				// No exception; Connected
-				break;
-			}
+					// No exception; Connected
+					break;
+				}
+			}));
+			connectThread.Start();
         }
         
         protected override void OnStop()
         {
             // This throws NullReferenceException if OnStart failed before lcsAgent was assigned.
+            // A connect in progress ends first; the connect thread calls Stop itself when it fails.
+            stopping.Set();
+            if (connectThread != Thread.CurrentThread)
+            {
+                connectThread.Join();
+            }
             lcsAgent.Stop();
             TraceHelper.GetHelper().ChangeTracing("", 0);
         }

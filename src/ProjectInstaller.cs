@@ -106,8 +106,7 @@ namespace Galvetro.Mediator
             if (dlg.ShowDialog() == DialogResult.OK)
             {
                 reg.MediatorAddress = dlg.textBoxAddress.Text;
-                // Convert.ToInt32 throws on non-numeric text, which fails the install after the
-                // service itself was installed.
+                // The dialog lets OK through only when the port and trace level are numbers.
                 reg.MediatorPort = Convert.ToInt32(dlg.textBoxPort.Text);
                 reg.DetectNAT = dlg.checkBoxDetectNAT.Checked;
                 reg.TraceFilename = dlg.textBoxTraceFilename.Text;
@@ -150,6 +149,7 @@ namespace Galvetro.Mediator
                 // Do  not stop the uninstall because of this
                 // Ignore
             }
+            sc.Dispose();
 
             try
             {

@@ -98,6 +98,7 @@ namespace Galvetro.Mediator
                 encoder.GetBytes(_str.ToString().ToCharArray(), 0, _str.Length, dataBytes, 0, true);
                 MD5 md5 = new MD5CryptoServiceProvider();
                 byte[] digest = md5.ComputeHash(dataBytes);
+                md5.Clear();
                 StringBuilder strBuf = new StringBuilder();
                 for (int i = 0; i < digest.Length; i++)
                 {

@@ -2,8 +2,8 @@
  * Modal form for editing the service settings: mediator address and port, NAT detection, trace
  * file name and trace level. The text boxes and the checkbox are public, so the code that opens
  * the dialog fills them beforehand and reads them back afterwards. The dialog itself only reports
- * whether the user confirmed or cancelled. Nothing here parses or validates the input, so a port
- * or trace level typed as text reaches the caller unchecked.
+ * whether the user confirmed or cancelled. OK keeps the dialog open until the port and the trace
+ * level are numbers, which the caller converts.
  */
 using System;
 using System.Drawing;
@@ -231,6 +231,12 @@ namespace Galvetro.Mediator
 
 		private void buttonOK_Click(object sender, System.EventArgs e)
 		{
+			int number;
+			if (!Int32.TryParse(textBoxPort.Text, out number) || !Int32.TryParse(textBoxTraceLevel.Text, out number))
+			{
+				MessageBox.Show(this, "The port and the trace level must be numbers.", Text);
+				return;
+			}
 			// Unlike buttonCancel, buttonOK has no DialogResult set in the designer, so the result
 			// has to be set here. Enter also lands here because this button is the form's
 			// AcceptButton.

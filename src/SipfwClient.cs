@@ -50,7 +50,7 @@ namespace Galvetro.Mediator {
                     res = Response.CreateError("500 Server Internal Error");
 				}
 				else {
-					TraceHelper.TraceVerbose("Received: \r\n" + Encoding.ASCII.GetString(responseData));
+					TraceHelper.TraceVerbose("Received: \r\n{0}", Encoding.ASCII.GetString(responseData));
 				}
 			}
 			catch (SomeSocketException) {
@@ -109,8 +109,9 @@ namespace Galvetro.Mediator {
 		#region helpers
 
 		protected void Connect() {
+			Socket socket = null;
 			try {
-				Socket socket = new System.Net.Sockets.Socket(endPoint.AddressFamily, SocketType.Stream,
+				socket = new System.Net.Sockets.Socket(endPoint.AddressFamily, SocketType.Stream,
 					System.Net.Sockets.ProtocolType.Tcp);
 				socket.Connect(endPoint);
 				if (socket.Connected) {
@@ -118,6 +119,9 @@ namespace Galvetro.Mediator {
 				}
 			}
 			catch (Exception e) {
+				if (socket != null) {
+					socket.Close();
+				}
                 TraceHelper.TraceError("Connect to {0}:{1} failed with: \"{2}\"", 
                     endPoint.Address.ToString(), endPoint.Port, e.Message);
 				throw new SomeSocketException("Create or connect failed");

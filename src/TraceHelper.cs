@@ -147,8 +147,8 @@ namespace Galvetro.Mediator {
 			}
             traceSwitch.Level = (TraceLevel)traceLevel;
 
-			// Remove the old target
-			if ((traceLevel == 0 && this.traceLevel > 0) || this.traceFileName != traceFileName) {
+			// Remove the old target, which a new one made below replaces
+			if (this.traceLevel > 0 || this.traceFileName != traceFileName) {
 				System.Diagnostics.Trace.Listeners.Remove(fileTraceName);
 				if (traceListener != null)
 					traceListener.Close();
@@ -193,7 +193,7 @@ namespace Galvetro.Mediator {
 			if(di.Exists) {
 				
 				// Parse all files finding valid matches
-				Regex expr = new Regex(basename+@"-([0-9]+)"+ext);
+				Regex expr = new Regex("^"+Regex.Escape(basename)+@"-([0-9]+)"+Regex.Escape(ext)+"$");
 				foreach(FileInfo fi in di.GetFiles()) {
 					
 					// Does the filename match?

@@ -60,16 +60,22 @@ namespace Galvetro.Mediator.Tests
         }
 
         [Fact]
-        public void Port_that_is_no_number_fails_the_install_and_rolls_back()
+        public void Port_that_is_no_number_keeps_the_dialog_open()
         {
-            Assert.Equal(1, Install(dlg =>
+            Assert.Equal(0, Install(dlg =>
             {
                 dlg.textBoxPort.Text = "port";
+                // Runs once the message box is up: closes it and enters a number.
+                dlg.BeginInvoke((Action)(() =>
+                {
+                    Application.OpenForms.Cast<Form>().Single(f => f != dlg).Close();
+                    dlg.textBoxPort.Text = "6000";
+                    dlg.AcceptButton.PerformClick();
+                }));
                 dlg.AcceptButton.PerformClick();
             }));
 
-            Assert.Equal(5059, new MediatorRegistrySettings().MediatorPort);
-            Assert.Equal("", File.ReadAllText(apps));
+            Assert.Equal(6000, new MediatorRegistrySettings().MediatorPort);
         }
 
         public void Dispose()

@@ -18,7 +18,8 @@ namespace Galvetro.Mediator.Tests
     /// </summary>
     public class ServiceTests : IDisposable
     {
-        const string Sdp = "v=0\r\no=a 1 1 IN IP4 192.168.1.20\r\ns=-\r\nc=IN IP4 192.168.1.20\r\nt=0 0\r\nm=audio 4000 RTP/AVP 0\r\n";
+        // The braces in the session name go into the verbose trace with the rest of the body.
+        const string Sdp = "v=0\r\no=a 1 1 IN IP4 192.168.1.20\r\ns={1}\r\nc=IN IP4 192.168.1.20\r\nt=0 0\r\nm=audio 4000 RTP/AVP 0\r\n";
         static readonly string AnchoredSdp = Sdp.Replace("c=IN IP4 192.168.1.20", "c=IN IP4 127.0.0.1");
 
         readonly MediatorRegistrySettings saved = new MediatorRegistrySettings();
@@ -27,8 +28,8 @@ namespace Galvetro.Mediator.Tests
         readonly StringBuilder sipfwOutput = new StringBuilder();
         Process sipfw, service;
 
-        /// <summary>Starts the service; where a port is taken, frees it once the service has found the server missing.</summary>
-        void Start(bool detectNat, bool withSipfw, TcpListener taken = null)
+        /// <summary>Starts the service; unless the server is missing, waits for its ports.</summary>
+        void Start(bool detectNat, bool withSipfw, bool serverUp = true)
         {
             MediatorRegistrySettings reg = new MediatorRegistrySettings();
             reg.MediatorAddress = "127.0.0.1";
@@ -44,26 +45,43 @@ namespace Galvetro.Mediator.Tests
                 WaitFor(() => sipfwOutput.ToString().Contains("listening"));
             }
             service = Run("mono-service", "--no-daemon -l:" + Path.Combine(dir, "lock") + " " + Bin("Mediator.exe"), new StringBuilder());
-            if (taken != null)
+            if (serverUp)
             {
-                WaitFor(() => File.Exists(Trace) && File.ReadAllText(Trace).Contains("Trying to connect"));
-                taken.Stop();
+                WaitFor(() => Listening(nearPort) && Listening(farPort));
             }
-            WaitFor(() => Listening(nearPort) && Listening(farPort));
+        }
+
+        /// <summary>Starts the service with the server's far port taken; returns once the service has found the server missing.</summary>
+        TcpListener StartWithoutServer()
+        {
+            TcpListener taken = new TcpListener(IPAddress.Loopback, farPort);
+            taken.Start();
+            Start(true, false, false);
+            WaitFor(() => File.Exists(Trace) && File.ReadAllText(Trace).Contains("Trying to connect"));
+            return taken;
         }
 
         [Fact]
         public void Service_retries_until_the_server_can_be_reached()
         {
-            TcpListener taken = new TcpListener(IPAddress.Loopback, farPort);
-            taken.Start();
-            Start(true, false, taken);
+            StartWithoutServer().Stop();
+            WaitFor(() => Listening(nearPort) && Listening(farPort));
 
             string options = Sip("OPTIONS sip:bob@b.example SIP/2.0", "127.0.0.1:5070", "1 OPTIONS", "");
             using (TcpClient client = new TcpClient("127.0.0.1", nearPort))
             {
                 Assert.Equal(options, Exchange(client, options));
             }
+        }
+
+        [Fact]
+        public void Service_stopped_while_the_server_is_missing_stops_cleanly()
+        {
+            TcpListener taken = StartWithoutServer();
+            Stop();
+            taken.Stop();
+
+            Assert.Equal(0, service.ExitCode);
         }
 
         [Fact]

@@ -18,5 +18,20 @@ namespace Galvetro.Mediator.Tests
             Assert.Equal(dir + "\\trace-11.log", next);
             Directory.Delete(dir, true);
         }
+
+        [Fact]
+        public void A_new_level_for_the_same_file_keeps_one_listener()
+        {
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            string file = Path.Combine(dir, "trace.log");
+            TraceHelper.GetHelper().ChangeTracing(file, 4);
+            TraceHelper.GetHelper().ChangeTracing(file, 3);
+            TraceHelper.TraceError("entry");
+            TraceHelper.GetHelper().ChangeTracing("", 0);
+
+            Assert.Equal(new string[] { file }, Directory.GetFiles(dir));
+            Assert.Equal(2, File.ReadAllText(file).Split(new string[] { "entry" }, StringSplitOptions.None).Length);
+            Directory.Delete(dir, true);
+        }
     }
 }
