@@ -86,7 +86,7 @@ namespace Galvetro.Mediator {
 				try {
 					IPHostEntry ipdns = Dns.Resolve(hostString);
 					// Only the first resolved address is used; any others are ignored.
-					addr = (IPAddress)ipdns.AddressList[0];
+					addr = ipdns.AddressList[0];
 				}
 				catch (SocketException) {
 					throw;
