@@ -46,13 +46,13 @@ namespace Galvetro.Mediator
 
         private string CalculateHash() {
             Header h;
-            MyMD5 hash = new MyMD5();
+            MyMD5 md5 = new MyMD5();
 
             // The parts are appended in a fixed order: From, To tag, CSeq, Call-ID. Changing the
             // order or the set of parts changes every key this method produces.
             h = Request.AllHeaders.FindFirst(Header.StandardHeaderType.FromHeader);
             if (h != null) {
-                hash.Update(h.Value);
+                md5.Update(h.Value);
             }
 
             h = Request.AllHeaders.FindFirst(Header.StandardHeaderType.ToHeader);
@@ -61,21 +61,21 @@ namespace Galvetro.Mediator
                 // skipped when the request has no tag yet.
                 string tag = h.Parameters.Get("tag");
                 if (tag != null) {
-                    hash.Update(tag);
+                    md5.Update(tag);
                 }
             }
 
             h = Request.AllHeaders.FindFirst(Header.StandardHeaderType.CSeqHeader);
             if (h != null) {
-                hash.Update(h.Value);
+                md5.Update(h.Value);
             }
 
             h = Request.AllHeaders.FindFirst(Header.StandardHeaderType.CallIdHeader);
             if (h != null) {
-                hash.Update(h.Value);
+                md5.Update(h.Value);
             }
 
-            return hash.Final();
+            return md5.Final();
         }
 
         #region MD5 handling
